@@ -14,7 +14,7 @@ namespace saved_project_migration
 
     static class ProjectImporter
     {
-        private static readonly string
+        internal static readonly string
             PgxAppDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PhotoGenie X");
 
         public static ImportResult ImportProjects(string SourceOpId, string TargetOpId)
