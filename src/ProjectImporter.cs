@@ -87,11 +87,10 @@ namespace saved_project_migration
             {
                 string project_list = File.ReadAllText(projectFile);
 
-                // Lazy query: index entries are read only when enumerated, so a malformed entry
-                // throws later, outside this try block.
                 var projects = JArray.Parse(project_list)
                     .Select(descriptor => descriptor["id"])
-                    .Select(projectId => projectId.ToString());
+                    .Select(projectId => projectId.ToString())
+                    .ToList();
 
                 return projects;
             }
@@ -144,7 +143,7 @@ namespace saved_project_migration
         }
 
         /// <summary>
-        /// Removes files only; emptied subfolders are left in place.
+        /// Removes the folder with its files and subfolders.
         /// </summary>
         private static void DeleteDirectoryRecursive(string path)
         {
@@ -157,16 +156,16 @@ namespace saved_project_migration
             {
                 DeleteDirectoryRecursive(dir);
             }
+
+            Directory.Delete(path);
         }
         
         private static bool CopyFiles(string sourceDir, string targetDir)
         {
-            // Runs outside the try block, so a missing source folder throws to the caller instead
-            // of returning false.
-            var files = Directory.EnumerateFiles(sourceDir, "*", SearchOption.AllDirectories);
-
             try
             {
+                var files = Directory.EnumerateFiles(sourceDir, "*", SearchOption.AllDirectories);
+
                 foreach (string file in files)
                 {
                     // Keeps the relative path by cutting the source prefix and its separator;

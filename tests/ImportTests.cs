@@ -25,7 +25,7 @@ namespace saved_project_migration.Tests
             Write(Path.Combine(source, "Files", "projects", "p2.json"), Definition(1002, 1002));
             Write(Path.Combine(source, "Files", "projects", "p3.json"), Definition(9999, 9999));
             Write(Path.Combine(source, "Reserved", "sub", "r.txt"), "reserved");
-            Write(Path.Combine(target, "Old", "f"), "old");
+            Write(Path.Combine(target, "Old", "deep", "f"), "old");
             var sourceBefore = Snapshot(source);
 
             var result = ProjectImporter.ImportProjects("main-source", "main-target");
@@ -41,9 +41,61 @@ namespace saved_project_migration.Tests
                 Assert.Equal(productId, (long)definition["descriptor"]["productId"]);
             }
             Assert.Equal("reserved", File.ReadAllText(Path.Combine(target, "Reserved", "sub", "r.txt")));
-            Assert.False(File.Exists(Path.Combine(target, "Old", "f")));
+            Assert.False(Directory.Exists(Path.Combine(target, "Old")));
             Assert.Equal(sourceBefore, Snapshot(source));
         }
+
+        #region Error paths
+        [Fact]
+        public void ImportProjects_MissingSourceProfile_LeavesTargetUntouched()
+        {
+            Write(Path.Combine(Profile("nosource-target"), "f"), "kept");
+
+            var result = ProjectImporter.ImportProjects("nosource-source", "nosource-target");
+
+            Assert.Equal((0, 0), (result.SuccessfulCount, result.FailedCount));
+            Assert.Equal("kept", File.ReadAllText(Path.Combine(Profile("nosource-target"), "f")));
+        }
+
+        [Fact]
+        public void ImportProjects_IndexEntryWithoutId_ImportsNothing()
+        {
+            Write(Path.Combine(Profile("noid-source"), "Files", "projects", "index.json"),
+                "[{\"id\":\"p1\",\"productId\":1001},{\"productId\":1002}]");
+            Write(Path.Combine(Profile("noid-source"), "Reserved", "r.txt"), "reserved");
+            Write(Path.Combine(Profile("noid-target"), "f"), "kept");
+
+            var result = ProjectImporter.ImportProjects("noid-source", "noid-target");
+
+            Assert.Equal((0, 0), (result.SuccessfulCount, result.FailedCount));
+            Assert.Equal("kept", File.ReadAllText(Path.Combine(Profile("noid-target"), "f")));
+        }
+
+        [Fact]
+        public void ImportProjects_SourceWithoutReserved_FailsEveryProject()
+        {
+            Write(Path.Combine(Profile("noreserved-source"), "Files", "projects", "index.json"),
+                "[{\"id\":\"p1\",\"productId\":1001},{\"id\":\"p2\",\"productId\":1002}]");
+
+            var result = ProjectImporter.ImportProjects("noreserved-source", "noreserved-target");
+
+            Assert.Equal((0, 2), (result.SuccessfulCount, result.FailedCount));
+        }
+
+        [Fact]
+        public void ImportProjects_UnknownDescriptorProductId_FailsProjectAndKeepsCopy()
+        {
+            string source = Profile("baddef-source");
+            Write(Path.Combine(source, "Files", "projects", "index.json"), "[{\"id\":\"p1\",\"productId\":1001}]");
+            Write(Path.Combine(source, "Files", "projects", "p1.json"), Definition(1001, 9999));
+            Write(Path.Combine(source, "Reserved", "r.txt"), "reserved");
+
+            var result = ProjectImporter.ImportProjects("baddef-source", "baddef-target");
+
+            Assert.Equal((0, 1), (result.SuccessfulCount, result.FailedCount));
+            Assert.Equal(Definition(1001, 9999), File.ReadAllText(Path.Combine(Profile("baddef-target"), "Files", "projects", "p1.json")));
+        }
+        #endregion
 
         private static string Profile(string opId)
         {
