@@ -40,7 +40,7 @@ namespace saved_project_migration
         {
             Dictionary<long, long> result = new Dictionary<long, long>();
 
-            StreamReader reader = new StreamReader(typeof(ProductIdMapper).Assembly.GetManifestResourceStream(productidmapCsvResourceName));
+            using StreamReader reader = new StreamReader(typeof(ProductIdMapper).Assembly.GetManifestResourceStream(productidmapCsvResourceName));
             while (!reader.EndOfStream)
             {
                 // Each line is "oldId;newId"; an empty or malformed line, or a repeated old id,
