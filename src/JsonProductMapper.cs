@@ -22,10 +22,10 @@ namespace saved_project_migration
                 var descriptorArray = indexObj as Newtonsoft.Json.Linq.JArray;
                 // The index is iterated over a copy so that failing descriptors can be removed
                 // from the live JArray inside the loop without invalidating the enumeration.
-                var array = new Newtonsoft.Json.Linq.JToken[descriptorArray.Count];
-                descriptorArray.CopyTo(array, 0);
+                var descriptorsCopy = new Newtonsoft.Json.Linq.JToken[descriptorArray.Count];
+                descriptorArray.CopyTo(descriptorsCopy, 0);
 
-                foreach (var descriptor in array)
+                foreach (var descriptor in descriptorsCopy)
                 {
                     try
                     {

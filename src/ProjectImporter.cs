@@ -81,13 +81,13 @@ namespace saved_project_migration
         }
 
         #region Implementation
-        private static IEnumerable<string> GetProjectList(string projectFile)
+        private static IEnumerable<string> GetProjectList(string indexFile)
         {
             try
             {
-                string project_list = File.ReadAllText(projectFile);
+                string indexJson = File.ReadAllText(indexFile);
 
-                var projects = JArray.Parse(project_list)
+                var projects = JArray.Parse(indexJson)
                     .Select(descriptor => descriptor["id"])
                     .Select(projectId => projectId.ToString())
                     .ToList();
