@@ -17,9 +17,7 @@ namespace saved_project_migration
             try
             {
                 var results = new ImportResult();
-                dynamic indexObj = ReadJsonObj(indexJsonFilename);
-
-                var descriptorArray = indexObj as Newtonsoft.Json.Linq.JArray;
+                var descriptorArray = ReadJsonObj(indexJsonFilename) as Newtonsoft.Json.Linq.JArray;
                 // The index is iterated over a copy so that failing descriptors can be removed
                 // from the live JArray inside the loop without invalidating the enumeration.
                 var descriptorsCopy = new Newtonsoft.Json.Linq.JToken[descriptorArray.Count];
@@ -85,14 +83,13 @@ namespace saved_project_migration
         private static dynamic ReadJsonObj(string filename)
         {
             var json = File.ReadAllText(filename);
-            dynamic jsonObj = JsonConvert.DeserializeObject(json);
-            return jsonObj;
+            return JsonConvert.DeserializeObject(json);
         }
 
         private static void WriteJsonFromObj(dynamic jsonObj, string filename)
         {
-            string str = JsonConvert.SerializeObject(jsonObj, Formatting.None);
-            File.WriteAllText(filename, str);
+            string json = JsonConvert.SerializeObject(jsonObj, Formatting.None);
+            File.WriteAllText(filename, json);
         }
 
         private static void MapProductId(Newtonsoft.Json.Linq.JToken productId)

@@ -87,12 +87,10 @@ namespace saved_project_migration
             {
                 string indexJson = File.ReadAllText(indexFile);
 
-                var projects = JArray.Parse(indexJson)
+                return JArray.Parse(indexJson)
                     .Select(descriptor => descriptor["id"])
                     .Select(projectId => projectId.ToString())
                     .ToList();
-
-                return projects;
             }
             catch
             {
